@@ -71,17 +71,8 @@ namespace BepInEx.Configuration
 {
     public sealed class ConfigEntry<T>
     {
-        internal ConfigEntry(string section, string key, T value, string description)
-        {
-            Section = section;
-            Key = key;
-            Value = value;
-            Description = description;
-        }
+        internal ConfigEntry(T value) { Value = value; }
 
-        internal string Section { get; }
-        internal string Key { get; }
-        internal string Description { get; }
         public T Value { get; set; }
     }
 
@@ -119,8 +110,8 @@ namespace BepInEx.Configuration
             var value = _saved.TryGetValue(section + "." + key, out var saved)
                 ? (T)Convert.ChangeType(saved, typeof(T), CultureInfo.InvariantCulture)
                 : defaultValue;
-            var entry = new ConfigEntry<T>(section, key, value, description);
-            _entries.Add(() => $"[{entry.Section}]\n## {entry.Description}\n{entry.Key} = " +
+            var entry = new ConfigEntry<T>(value);
+            _entries.Add(() => $"[{section}]\n## {description}\n{key} = " +
                                Convert.ToString(entry.Value, CultureInfo.InvariantCulture) + "\n");
             Directory.CreateDirectory(Path.GetDirectoryName(_path));
             File.WriteAllText(_path, string.Join("\n", _entries.Select(write => write())));
