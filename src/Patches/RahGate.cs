@@ -204,7 +204,7 @@ namespace RahFreeGhostCompat.Patches
         /// check limits this to one spawn per ghost.
         /// </summary>
         [HarmonyPostfix]
-        [HarmonyPriority(200)]
+        [HarmonyPriority(Priority.Low)]
         private static void Postfix()
         {
             if (!RahBridge.IsManualSpectating) return;
@@ -241,7 +241,7 @@ namespace RahFreeGhostCompat.Patches
         /// and FreeGhost's vanilla-sync setting on.
         /// </summary>
         [HarmonyPostfix]
-        [HarmonyPriority(200)]
+        [HarmonyPriority(Priority.Low)]
         private static void Postfix(CharacterSyncer __instance, ref CharacterSyncData __result)
         {
             if (!FreeGhostBridge.IsFreeFlightActive) return;
