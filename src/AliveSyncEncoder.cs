@@ -97,7 +97,7 @@ namespace RahFreeGhostCompat
 
             // On the first frame after Reset, or before anything has been applied, the previous
             // look is null.
-            System.Numerics.Vector2? previousLook = _hasLastLook ? (System.Numerics.Vector2?)_lastLook : null;
+            System.Numerics.Vector2? previousLook = _hasLastLook ? _lastLook : null;
             GhostEncoding encoding;
             if (!GhostPositionCodec.TryEncodeLook(center, position,
                     new System.Numerics.Vector2(expectedLook.x, expectedLook.y),
