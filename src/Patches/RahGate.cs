@@ -118,13 +118,13 @@ namespace RahFreeGhostCompat.Patches
             // Prepends a load of argument index 1 and a call to FillMovementInput, so the fill
             // runs before any original instruction. If the helper is missing, the IL is returned
             // as it was.
-            var replacement = AccessTools.Method(typeof(CompatLogic), nameof(CompatLogic.FillMovementInput));
-            if (replacement == null) return instructions;
+            var helper = AccessTools.Method(typeof(CompatLogic), nameof(CompatLogic.FillMovementInput));
+            if (helper == null) return instructions;
             var result = new List<CodeInstruction>(instructions);
             result.InsertRange(0, new[]
             {
                 new CodeInstruction(System.Reflection.Emit.OpCodes.Ldarg_1),
-                new CodeInstruction(System.Reflection.Emit.OpCodes.Call, replacement),
+                new CodeInstruction(System.Reflection.Emit.OpCodes.Call, helper),
             });
             return result;
         }
@@ -154,13 +154,13 @@ namespace RahFreeGhostCompat.Patches
         {
             // Prepends a load of argument index 0 and a call to FillToggleInput ahead of the
             // original body. If the helper is missing, the IL is left unchanged.
-            var replacement = AccessTools.Method(typeof(CompatLogic), nameof(CompatLogic.FillToggleInput));
-            if (replacement == null) return instructions;
+            var helper = AccessTools.Method(typeof(CompatLogic), nameof(CompatLogic.FillToggleInput));
+            if (helper == null) return instructions;
             var result = new List<CodeInstruction>(instructions);
             result.InsertRange(0, new[]
             {
                 new CodeInstruction(System.Reflection.Emit.OpCodes.Ldarg_0),
-                new CodeInstruction(System.Reflection.Emit.OpCodes.Call, replacement),
+                new CodeInstruction(System.Reflection.Emit.OpCodes.Call, helper),
             });
             return result;
         }
